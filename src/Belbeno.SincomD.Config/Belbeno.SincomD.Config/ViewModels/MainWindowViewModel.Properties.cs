@@ -150,6 +150,10 @@ namespace Belbeno.SincomD.Config.ViewModels
         
         public MainWindowViewModel()
         {
+            _pingTimer = new System.Windows.Threading.DispatcherTimer
+                { Interval = TimeSpan.FromSeconds(PingTimerIntervalSeconds) };
+            _pingTimer.Tick += PingTimerTick;
+
             foreach (var arg in Environment.GetCommandLineArgs())
             {
                 if (arg.StartsWith("/ip="))

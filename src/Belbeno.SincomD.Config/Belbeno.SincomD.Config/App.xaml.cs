@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Belbeno.SincomD.Config
+{
+    public partial class App : Application
+    {
+    }
+}
