@@ -1,4 +1,3 @@
-using System;
 using System.Net;
 using System.Threading;
 using Belbeno.SincomD.Config.ViewModels;
@@ -30,7 +29,10 @@ namespace Belbeno.SincomD.Config.Tests
         {
             protected override void OnMessage(MessageEventArgs e)
             {
-                Sessions.CloseSession(ID);
+                if (e.Data == "v")
+                {
+                    Sessions.CloseSession(ID);
+                }
             }
         }
 
