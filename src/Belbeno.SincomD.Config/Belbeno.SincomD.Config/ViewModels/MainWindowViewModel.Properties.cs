@@ -13,7 +13,7 @@ namespace Belbeno.SincomD.Config.ViewModels
 
         public string ControllerIp
         {
-            get => _сontrollerIp;
+            get => _controllerIp;
             set
             {
                 if (IsConnected)
@@ -22,7 +22,7 @@ namespace Belbeno.SincomD.Config.ViewModels
                     return;
                 }
 
-                _сontrollerIp = value;
+                _controllerIp = value;
                 NotifyOfPropertyChange(() => ControllerIp);
                 NotifyOfPropertyChange(() => ControllerHttp);
                 NotifyOfPropertyChange(() => ControllerWs);

@@ -31,7 +31,7 @@ namespace Belbeno.SincomD.Config.ViewModels
         // данные
         private bool _isConnected;
         private bool _isActionPerformed;
-        private string _сontrollerIp;
+        private string _controllerIp;
         private string _controllerName;
         private string _controllerFirmwareVersion;
         private string _controllerSerial;
