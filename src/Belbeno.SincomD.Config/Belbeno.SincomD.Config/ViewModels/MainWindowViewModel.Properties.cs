@@ -158,8 +158,7 @@ namespace Belbeno.SincomD.Config.ViewModels
             {
                 if (arg.StartsWith("/ip="))
                 {
-                    string ip = arg.Split('=')[1];
-                    ControllerIp = ip;
+                    ControllerIp = arg.Split('=')[1];
                 }
             }
         }
