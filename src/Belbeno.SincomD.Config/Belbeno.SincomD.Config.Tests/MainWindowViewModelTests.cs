@@ -47,9 +47,10 @@ namespace Belbeno.SincomD.Config.Tests
                 var viewModel = new MainWindowViewModel { ControllerIp = "127.0.0.1:18018", IsLogEnabled = true };
                 viewModel.ButtonConnect();
 
-                Assert.True(SpinWait.SpinUntil(() => viewModel.ControllerState == "Соединение закрыто", 5000));
+                // OnWebSocketClose пишет в лог после ControllerState
+                Assert.True(SpinWait.SpinUntil(() => viewModel.Log.Contains("Соединение закрыто по запросу"), 5000));
+                Assert.Equal("Соединение закрыто", viewModel.ControllerState);
                 Assert.Contains("  >  v", viewModel.Log);
-                Assert.Contains("Соединение закрыто по запросу", viewModel.Log);
                 Assert.False(viewModel.OverlayIsVisible);
             }
             finally
